@@ -157,9 +157,12 @@ namespace PriviNex
         {
             // The status is saved locally before the report, and TryReport ignores report errors
             // so an unreachable center does not stop the download.
-            lock (gate) { state.CacheStatus = "downloading"; state.LastError = null; RelayStorage.SaveState(state); }
+            string before;
+            lock (gate) { before = state.CacheStatus; state.CacheStatus = "downloading"; state.LastError = null; RelayStorage.SaveState(state); }
             TryReport("downloading", null);
-            string final = EnsureCached(w);
+            // A failed download puts the earlier status back, so a good current.jpg stays "ready".
+            string final;
+            try { final = EnsureCached(w); } catch { lock (gate) state.CacheStatus = before; throw; }
             // The cached file is copied to a temp file first so the swap below consumes the copy
             // and the per-version cache file stays in place.
             string work = Path.Combine(CacheDir, "activate." + Guid.NewGuid().ToString("N") + ".tmp");
