@@ -159,7 +159,7 @@ class Handler(BaseHTTPRequestHandler):
         if method == 'POST' and m:
             if m.group(1) not in enrollments:
                 raise Refused(404, '授权申请不存在')
-            enrollments[m.group(1)]['status'] = m.group(2) + 'd'
+            enrollments[m.group(1)]['status'] = {'approve': 'approved', 'reject': 'rejected'}[m.group(2)]
             return {'enrollment': enrollments[m.group(1)]}
         m = re.fullmatch(r'/admin/stores/(\d+)/(wallpaper|precache)', path)
         if method == 'POST' and m:
