@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -57,17 +58,56 @@ namespace PriviNex.Tests
         internal static void Until(Func<bool> done, int seconds = 30)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done()) { if (DateTime.Now > end) throw new TimeoutException("condition not reached in " + seconds + " s"); Application.DoEvents(); Thread.Sleep(50); }
+            while (!done()) { if (DateTime.Now > end) throw new TimeoutException("condition not reached in " + seconds + " s"); Thread.Sleep(50); }
         }
 
-        // Runs a window test on a thread of its own with the Windows Forms synchronization context,
-        // as the program's UI thread has.
+        // Runs window tests on one thread of their own with the Windows Forms synchronization context,
+        // as the program's UI thread has (Mono posts every continuation to the first such thread).
+        static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+        static readonly Thread Ui = StartUi();
+
+        static Thread StartUi()
+        {
+            var t = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); foreach (Action a in UiWork.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA); t.Start();
+            return t;
+        }
+
         internal static void OnUiThread(Action body)
         {
             Exception error = null;
-            var t = new Thread(() => { try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (error != null) throw new Exception("UI test failed: " + error.Message, error);
+        }
+
+        // Shows windows modally as the program does; each timer tick acts on the window on top, as
+        // staff would: message boxes are closed and counted, and the window closes once act says so.
+        internal static int Modal(Action show, Func<Form, bool> act, int seconds = 60)
+        {
+            int boxes = 0; bool late = false;
+            OnUiThread(() =>
+            {
+                DateTime end = DateTime.Now.AddSeconds(seconds);
+                using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        Form top = Application.OpenForms.Cast<Form>().LastOrDefault();
+                        if (top == null) return;
+                        if (DateTime.Now > end) { late = true; top.Close(); }
+                        else if (top.GetType().Name.Contains("MessageBox")) { boxes++; top.Close(); }
+                        else if (act(top)) top.Close();
+                    };
+                    timer.Start();
+                    show();
+                }
+            });
+            if (late) throw new TimeoutException("window not done in " + seconds + " s");
+            return boxes;
         }
 
         internal static T Field<T>(object owner, string name)
