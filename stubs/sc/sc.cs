@@ -38,11 +38,7 @@ static class Sc
                     break;
                 case "config":
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path, true))
-                    {
                         if (options.ContainsKey("start")) key.SetValue("Start", StartMode(options));
-                        if (options.ContainsKey("binPath")) key.SetValue("ImagePath", options["binPath"]);
-                        if (options.ContainsKey("DisplayName")) key.SetValue("DisplayName", options["DisplayName"]);
-                    }
                     break;
                 case "start":
                     using (var service = new ServiceController(name)) service.Start();
