@@ -16,19 +16,22 @@ namespace PriviNex.Tests
 
         static int Configure(Func<Form, bool> act) { return Run.Modal(Program.Configure, act); }
 
-        static bool Password_(Form f, string text)
+        static bool EnterPassword(Form f, string text)
         {
             foreach (TextBox box in f.Controls.OfType<TextBox>()) box.Text = text;
-            ((Button)f.AcceptButton).PerformClick();
+            Click(f);
             return false;
         }
+
+        // Clicks after the timer tick, so a message box the click opens gets ticks of its own.
+        static void Click(Form f) { f.BeginInvoke((Action)(() => ((Button)f.AcceptButton).PerformClick())); }
 
         [Fact]
         public void FirstRunEnrollsTheStoreAndLaterRunsAskThePasswordAndReuseTheCredential()
         {
             Assert.Equal(1, Configure(f =>
             {
-                if (f is PasswordForm) return Password_(f, Password);
+                if (f is PasswordForm) return EnterPassword(f, Password);
                 TextBox server = Get<TextBox>(f, "server"), authorization = Get<TextBox>(f, "authorization"), host = Get<TextBox>(f, "host");
                 ComboBox stores = Get<ComboBox>(f, "stores");
                 if (File.Exists(RelayStorage.ConfigPath)) return true;
@@ -47,10 +50,28 @@ namespace PriviNex.Tests
             Assert.True(RelayStorage.VerifyAdminPassword(saved, Password));
 
             bool opened = false;
-            Assert.Equal(1, Configure(f => f is PasswordForm ? Password_(f, "Wrong!Pw1") : opened = true));
+            Assert.Equal(1, Configure(f => f is PasswordForm ? EnterPassword(f, "Wrong!Pw1") : opened = true));
             Assert.False(opened);
-            Configure(f => f is PasswordForm ? Password_(f, Password) : Get<TextBox>(f, "authorization").Text == "已获取本门店授权");
+            Configure(f => f is PasswordForm ? EnterPassword(f, Password) : Get<TextBox>(f, "authorization").Text == "已获取本门店授权");
             Assert.Equal(saved.StoreToken, RelayStorage.LoadConfig().StoreToken);
+        }
+
+        [Fact]
+        public void ANewPasswordNeedsSixCharactersBothCasesASymbolAndAMatchingConfirmation()
+        {
+            string[] tries = { "Ab!cd", "abcdef!", "ABCDEF!", "Abcdef1", "Good!Pw1" };
+            int step = 0; DialogResult result = DialogResult.None;
+            int boxes = Run.Modal(() => { using (var f = new PasswordForm(true)) result = f.ShowDialog(); }, f =>
+            {
+                var boxesOf = f.Controls.OfType<TextBox>().ToArray();
+                boxesOf[0].Text = tries[Math.Min(step, tries.Length - 1)];
+                boxesOf[1].Text = step == tries.Length - 1 ? "Good!Pw2" : boxesOf[0].Text;
+                step++;
+                Click(f);
+                return false;
+            });
+            Assert.Equal(5, boxes);
+            Assert.Equal(DialogResult.OK, result);
         }
 
         static void Shows(RelayConfig c, Func<RelayConfigForm, bool> done)
