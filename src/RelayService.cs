@@ -157,12 +157,9 @@ namespace PriviNex
         {
             // The status is saved locally before the report, and TryReport ignores report errors
             // so an unreachable center does not stop the download.
-            string before;
-            lock (gate) { before = state.CacheStatus; state.CacheStatus = "downloading"; state.LastError = null; RelayStorage.SaveState(state); }
+            lock (gate) { if (state.CacheStatus != "ready") state.CacheStatus = "downloading"; state.LastError = null; RelayStorage.SaveState(state); }
             TryReport("downloading", null);
-            // A failed download puts the earlier status back, so a good current.jpg stays "ready".
-            string final;
-            try { final = EnsureCached(w); } catch { lock (gate) state.CacheStatus = before; throw; }
+            string final = EnsureCached(w);
             // The cached file is copied to a temp file first so the swap below consumes the copy
             // and the per-version cache file stays in place.
             string work = Path.Combine(CacheDir, "activate." + Guid.NewGuid().ToString("N") + ".tmp");
@@ -215,8 +212,9 @@ namespace PriviNex
         private void Report(string status, string error) 
         { 
             // The report is sent while the gate is held, so a slow center call also delays local
-            // file serving.
-            lock (gate) { state.CacheStatus = status; state.LastError = error; state.LastSyncTime = DateTime.Now; RelayStorage.SaveState(state); center.Post<GenericResponse>("/api/relay/report",new{storeId=config.StoreId,relayId=state.RelayId,wallpaperId=state.WallpaperId,filename=state.Filename,version=state.Version,sha256=state.Sha256,cacheStatus=status,error=error}); }
+            // file serving. A good current.jpg stays "ready" locally while the center is told of a
+            // download, and after a failed one, so local screens keep being served.
+            lock (gate) { if (status != "downloading" || state.CacheStatus != "ready") state.CacheStatus = status; state.LastError = error; state.LastSyncTime = DateTime.Now; RelayStorage.SaveState(state); center.Post<GenericResponse>("/api/relay/report",new{storeId=config.StoreId,relayId=state.RelayId,wallpaperId=state.WallpaperId,filename=state.Filename,version=state.Version,sha256=state.Sha256,cacheStatus=status,error=error}); }
         }
         private void TryReport(string status, string error) { try { Report(status, error); } catch { } }
 

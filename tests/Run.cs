@@ -156,9 +156,9 @@ namespace PriviNex.Tests
             return new CenterApi(Url, "").Post<EnrollmentResponse>("/api/relay-enrollment/" + e.requestId + "/poll", new { pollSecret = e.pollSecret }).credential;
         }
 
-        internal static Dictionary<string, object> Publish(long store, byte[] data, string kind = "wallpaper", string sha256 = null)
+        internal static Dictionary<string, object> Publish(long store, byte[] data, string kind = "wallpaper", string query = "")
         {
-            return (Dictionary<string, object>)Admin("/admin/stores/" + store + "/" + kind + "?version=v" + Guid.NewGuid().ToString("N").Substring(0, 6) + (sha256 == null ? "" : "&sha256=" + sha256), data)["wallpaper"];
+            return (Dictionary<string, object>)Admin("/admin/stores/" + store + "/" + kind + "?version=v" + Guid.NewGuid().ToString("N").Substring(0, 6) + query, data)["wallpaper"];
         }
 
         internal static byte[] Image(int seed)

@@ -88,11 +88,14 @@ namespace PriviNex.Tests
             {
                 relay.Start();
                 Run.Until(() => RelayStorage.LoadState().CacheStatus == "ready");
-                var bad = Center.Publish(2, Center.Image(7), "wallpaper", new string('b', 64));
+                var bad = Center.Publish(2, Center.Image(7), "wallpaper", "&sha256=" + new string('b', 64) + "&delay=3");
                 Run.Until(() => RelayStorage.LoadState().LastError == "SHA-256 校验失败");
                 Assert.Equal("ready", RelayStorage.LoadState().CacheStatus);
                 Assert.Equal(good, Run.Body(Run.Get(Relay + "/files/current.jpg")));
                 Assert.Empty(Directory.GetFiles(Cache(""), bad["id"] + "-*").Concat(Directory.GetFiles(Cache(""), "*.tmp")));
+                // The next try clears the error and downloads for 3 s: meanwhile the good one is served.
+                Run.Until(() => RelayStorage.LoadState().LastError == null);
+                Assert.Equal(good, Run.Body(Run.Get(Relay + "/files/current.jpg")));
             }
         }
 

@@ -9,7 +9,8 @@ The center admin's side, for whoever runs this (e.g. with curl):
   POST /admin/enrollments/<id>/approve|reject   decide an enrollment request
   POST /admin/stores/<id>/wallpaper?version=V&filename=F   body: the file; becomes current
   POST /admin/stores/<id>/precache?version=V&filename=F    body: the file; a precache task
-  (an optional sha256=H declares another hash than the bytes have, as a broken upload would)
+  (an optional sha256=H declares another hash than the bytes have, as a broken upload would;
+  delay=S holds each download of the file S seconds, as a slow link would)
 """
 import argparse, hashlib, json, os, re, secrets, ssl, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -51,7 +52,8 @@ def publish(store_id, query, data):
     wid = len(wallpapers) + 1
     w = {'id': wid, 'storeId': store_id, 'version': query.get('version', ['v%d' % wid])[0],
          'filename': query.get('filename', ['wallpaper-%d.jpg' % wid])[0],
-         'sha256': query.get('sha256', [hashlib.sha256(data).hexdigest()])[0], 'size': len(data), 'data': data}
+         'sha256': query.get('sha256', [hashlib.sha256(data).hexdigest()])[0], 'size': len(data), 'data': data,
+         'delay': float(query.get('delay', ['0'])[0])}
     wallpapers[wid] = w
     return w
 
@@ -86,9 +88,11 @@ class Handler(BaseHTTPRequestHandler):
         url = urlsplit(self.path)
         query = parse_qs(url.query)
         raw = self.body() if method == 'POST' else b''
+        self.delay = 0
         try:
             with lock:
                 result = self.route(method, url.path, query, raw)
+            time.sleep(self.delay)
             if isinstance(result, bytes):
                 self.reply(200, result, 'application/octet-stream')
             else:
@@ -144,6 +148,7 @@ class Handler(BaseHTTPRequestHandler):
             self.authorized(sid)
             if w is None or w['storeId'] != sid:
                 raise Refused(404, '壁纸不存在')
+            self.delay = w['delay']
             return w['data']
         if method == 'GET' and path.startswith('/downloads/') and downloads:
             name = os.path.basename(path)
