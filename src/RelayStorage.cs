@@ -66,8 +66,9 @@ namespace PriviNex
   public CenterApi(string url,string value){server=url.TrimEnd('/');token=value; ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;}
   public T Get<T>(string path){return Send<T>("GET",path,null);} public T Post<T>(string path,object value){return Send<T>("POST",path,Encoding.UTF8.GetBytes(json.Serialize(value)));}
   T Send<T>(string method,string path,byte[] body){var request=Request(path);request.Method=method;request.Accept="application/json";if(body!=null){request.ContentType="application/json; charset=utf-8";request.ContentLength=body.Length;using(var s=request.GetRequestStream())s.Write(body,0,body.Length);}
-   // On an HTTP error the server's JSON error text, when present, replaces the transport message.
-   try{using(var response=(HttpWebResponse)request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8))return json.Deserialize<T>(reader.ReadToEnd());}catch(WebException ex){string message=ex.Message;if(ex.Response!=null)using(var reader=new StreamReader(ex.Response.GetResponseStream(),Encoding.UTF8)){var e=json.Deserialize<GenericResponse>(reader.ReadToEnd());if(e!=null&&!String.IsNullOrEmpty(e.error))message=e.error;}throw new InvalidOperationException(message,ex);}
+   // On an HTTP error the server's JSON error text, when present, replaces the transport message;
+   // a body that is not JSON (a proxy's HTML page, plain text) leaves the transport message.
+   try{using(var response=(HttpWebResponse)request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8))return json.Deserialize<T>(reader.ReadToEnd());}catch(WebException ex){string message=ex.Message;if(ex.Response!=null)using(var reader=new StreamReader(ex.Response.GetResponseStream(),Encoding.UTF8)){try{var e=json.Deserialize<GenericResponse>(reader.ReadToEnd());if(e!=null&&!String.IsNullOrEmpty(e.error))message=e.error;}catch{}}throw new InvalidOperationException(message,ex);}
   }
   /// <summary>
   /// Downloads allow 120 seconds rather than the default 20; CreateNew makes the download fail if

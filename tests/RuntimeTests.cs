@@ -100,10 +100,17 @@ namespace PriviNex.Tests
         }
 
         [Fact]
-        public void CenterErrorsCarryTheServersText()
+        public void CenterErrorsCarryTheServersTextOrElseTheTransportMessage()
         {
             var e = Assert.Throws<InvalidOperationException>(() => new CenterApi(Center.Url, "wrong").Post<GenericResponse>("/api/client/verify-store", new { storeId = 1 }));
             Assert.Equal("门店授权无效", e.Message);
+            // An error body that is not JSON: the relay's own plain-text 404.
+            using (var relay = new RelayRuntime(Config(1, "token")))
+            {
+                relay.Start();
+                e = Assert.Throws<InvalidOperationException>(() => new CenterApi(Relay, "").Get<GenericResponse>("/other"));
+                Assert.Contains("(404)", e.Message);
+            }
         }
     }
 }
