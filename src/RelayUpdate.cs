@@ -93,8 +93,11 @@ namespace PriviNex {
       // The settings are backed up before any file swap, and the name is timestamped plus a GUID
       // so runs never collide.
       string backup=Path.Combine(Path.GetDirectoryName(target),"backups","relay-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(backup);File.Copy(configPath,Path.Combine(backup,"config.dat"));
+      // The staging folder stays writable by the user, so the exe is copied beside the backup and
+      // checked again there; that copy, not the staged file, replaces the target.
+      string verified=Path.Combine(backup,"PriviNex.new.exe");File.Copy(exeSource,verified);ValidateFile(verified,info);
       int code=0;string message;
-      try{ReplaceAndRecover(target,exeSource,Path.Combine(backup,"PriviNex.exe"),RelayService.Stop,RelayService.Start,()=>RelayService.Healthy(config.ListenPort,info.version));message="已更新至 "+info.version+"，服务已恢复运行。配置和缓存已保留。";}
+      try{ReplaceAndRecover(target,verified,Path.Combine(backup,"PriviNex.exe"),RelayService.Stop,RelayService.Start,()=>RelayService.Healthy(config.ListenPort,info.version));message="已更新至 "+info.version+"，服务已恢复运行。配置和缓存已保留。";}
       catch(Exception ex){code=1;message=ex.Message;try{RelayService.Healthy(config.ListenPort,"1.3.1");message+=" 原版本服务已通过状态检查。";}catch(Exception serviceError){message+=" 请检查原服务："+serviceError.Message;}}
       File.WriteAllText(Path.Combine(Path.GetDirectoryName(target),"update-result.txt"),DateTime.Now+"\r\n"+message,Encoding.UTF8);
       MessageBox.Show(message,"Relay 更新结果");return code;
