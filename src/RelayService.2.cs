@@ -57,9 +57,10 @@ namespace PriviNex
         {
             dynamic policy = null; dynamic rule = null;
             // Protocol 6 is TCP, Direction 1 is inbound, Action 1 is allow, and Profiles 7 covers
-            // domain, private and public.
+            // domain, private and public. The rule of the same name from an earlier install, maybe
+            // for another port, is removed first, here and in the netsh fallback.
             try { policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)); rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true));
-                dynamic r = rule; r.Name = "PriviNex LAN"; r.Description = "门店壁纸中继，仅允许本地子网访问"; r.Protocol = 6; r.LocalPorts = port.ToString(); r.RemoteAddresses = "LocalSubnet"; r.Direction = 1; r.Action = 1; r.Profiles = 7; r.Enabled = true; policy.Rules.Add(rule);
+                dynamic r = rule; r.Name = "PriviNex LAN"; r.Description = "门店壁纸中继，仅允许本地子网访问"; r.Protocol = 6; r.LocalPorts = port.ToString(); r.RemoteAddresses = "LocalSubnet"; r.Direction = 1; r.Action = 1; r.Profiles = 7; r.Enabled = true; policy.Rules.Remove("PriviNex LAN"); policy.Rules.Add(rule);
             } finally { if (rule != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(rule); if (policy != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(policy); }
         }
         /// <summary>
@@ -78,7 +79,7 @@ namespace PriviNex
         /// earlier install.
         /// </summary>
         internal static void InstallStart(string exe, RelayConfig c)
-        { RequirePath(exe); if (InstalledPath() == null) Command("sc.exe", "create " + Name + " binPath= \"\\\"" + exe + "\\\" --service\" start= auto DisplayName= \"PriviNex\""); else Command("sc.exe", "config " + Name + " start= auto"); string warning = FirewallOrWarning(() => EnsureFirewall(c.ListenPort), () => Command("netsh.exe", "advfirewall firewall add rule name=\"PriviNex LAN\" dir=in action=allow protocol=TCP localport=" + c.ListenPort + " remoteip=LocalSubnet")); File.WriteAllText(Path.Combine(RelayStorage.BaseDirectory, "firewall-warning.txt"), warning, Encoding.UTF8); if (warning.Length > 0) RelayStorage.Log(warning); Start(); }
+        { RequirePath(exe); if (InstalledPath() == null) Command("sc.exe", "create " + Name + " binPath= \"\\\"" + exe + "\\\" --service\" start= auto DisplayName= \"PriviNex\""); else Command("sc.exe", "config " + Name + " start= auto"); string warning = FirewallOrWarning(() => EnsureFirewall(c.ListenPort), () => { Command("netsh.exe", "advfirewall firewall delete rule name=\"PriviNex LAN\"", 1); Command("netsh.exe", "advfirewall firewall add rule name=\"PriviNex LAN\" dir=in action=allow protocol=TCP localport=" + c.ListenPort + " remoteip=LocalSubnet"); }); File.WriteAllText(Path.Combine(RelayStorage.BaseDirectory, "firewall-warning.txt"), warning, Encoding.UTF8); if (warning.Length > 0) RelayStorage.Log(warning); Start(); }
         /// <summary>
         /// Polls up to 25 times, 2 s timeout plus 0.5 s pause each, about 62 s at most; passes only
         /// when /status reports ok, this service name and the expected version, so an older
