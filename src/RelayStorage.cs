@@ -79,6 +79,6 @@ namespace PriviNex
   /// The base gets a trailing slash and the path loses its leading one so Uri joins them beneath
   /// the server path instead of replacing it.
   /// </summary>
-  HttpWebRequest Request(string path){var request=(HttpWebRequest)WebRequest.Create(new Uri(new Uri(server+"/"),path.TrimStart('/')));request.Timeout=20000;request.ReadWriteTimeout=20000;request.UserAgent="PriviNex/1.3.1";request.Headers[HttpRequestHeader.Authorization]="Bearer "+token;return request;}
+  HttpWebRequest Request(string path){var request=(HttpWebRequest)WebRequest.Create(new Uri(new Uri(server+"/"),path.TrimStart('/')));request.Timeout=20000;request.ReadWriteTimeout=20000;request.UserAgent="PriviNex/"+RelayRuntime.Version;request.Headers[HttpRequestHeader.Authorization]="Bearer "+token;return request;}
  }
 }

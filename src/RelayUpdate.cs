@@ -37,7 +37,7 @@ namespace PriviNex {
     internal static byte[] Download(string url,long limit){
       ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
       // Redirects are refused so the download cannot leave the host checked in the manifest.
-      HttpWebRequest req=(HttpWebRequest)WebRequest.Create(url);req.AllowAutoRedirect=false;req.Timeout=30000;req.ReadWriteTimeout=30000;req.UserAgent="PriviNex/1.3.1";
+      HttpWebRequest req=(HttpWebRequest)WebRequest.Create(url);req.AllowAutoRedirect=false;req.Timeout=30000;req.ReadWriteTimeout=30000;req.UserAgent="PriviNex/"+RelayRuntime.Version;
       using(HttpWebResponse resp=(HttpWebResponse)req.GetResponse()){
         // Download of the program uses the manifest size as its limit, so any larger body fails
         // here.
@@ -98,7 +98,7 @@ namespace PriviNex {
       string verified=Path.Combine(backup,"PriviNex.new.exe");File.Copy(exeSource,verified);ValidateFile(verified,info);
       int code=0;string message;
       try{ReplaceAndRecover(target,verified,Path.Combine(backup,"PriviNex.exe"),RelayService.Stop,RelayService.Start,()=>RelayService.Healthy(config.ListenPort,info.version));message="已更新至 "+info.version+"，服务已恢复运行。配置和缓存已保留。";}
-      catch(Exception ex){code=1;message=ex.Message;try{RelayService.Healthy(config.ListenPort,"1.3.1");message+=" 原版本服务已通过状态检查。";}catch(Exception serviceError){message+=" 请检查原服务："+serviceError.Message;}}
+      catch(Exception ex){code=1;message=ex.Message;try{RelayService.Healthy(config.ListenPort,RelayRuntime.Version);message+=" 原版本服务已通过状态检查。";}catch(Exception serviceError){message+=" 请检查原服务："+serviceError.Message;}}
       File.WriteAllText(Path.Combine(Path.GetDirectoryName(target),"update-result.txt"),DateTime.Now+"\r\n"+message,Encoding.UTF8);
       MessageBox.Show(message,"Relay 更新结果");return code;
     }
