@@ -55,12 +55,12 @@ namespace PriviNex
   static int ServiceCommand(bool remove)
   {
    // Removal stops, deletes and drops the firewall rule but reports only the delete result.
-   var exe=Application.ExecutablePath; if(remove){RunCommand("sc.exe","stop PriviNex"); int removeCode=RunCommand("sc.exe","delete PriviNex"); RunCommand("netsh.exe","advfirewall firewall delete rule name=\"PriviNex LAN\""); return removeCode;} if(!System.IO.File.Exists(RelayStorage.ConfigPath))return 2;
-   var cfg=RelayStorage.LoadConfig(); int code=RunCommand("sc.exe","create PriviNex binPath= \"\\\""+exe+"\\\" --service\" start= auto DisplayName= \"PriviNex\""); if(code!=0)return code;
+   var exe=Application.ExecutablePath; if(remove){RunCommand("sc.exe","stop "+RelayService.Name); int removeCode=RunCommand("sc.exe","delete "+RelayService.Name); RunCommand("netsh.exe","advfirewall firewall delete rule name=\"PriviNex LAN\""); return removeCode;} if(!System.IO.File.Exists(RelayStorage.ConfigPath))return 2;
+   var cfg=RelayStorage.LoadConfig(); int code=RunCommand("sc.exe","create "+RelayService.Name+" binPath= \"\\\""+exe+"\\\" --service\" start= auto DisplayName= \"PriviNex\""); if(code!=0)return code;
    var rule="advfirewall firewall add rule name=\"PriviNex LAN\" dir=in action=allow protocol=TCP localport="+cfg.ListenPort+" remoteip=LocalSubnet";
    // If the firewall rule cannot be added the just-created service is deleted again, so a service
    // never exists without its LAN rule.
-   int firewallCode=RunCommand("netsh.exe",rule); if(firewallCode!=0)RunCommand("sc.exe","delete PriviNex"); return firewallCode==0?RunCommand("sc.exe","start PriviNex"):firewallCode;
+   int firewallCode=RunCommand("netsh.exe",rule); if(firewallCode!=0)RunCommand("sc.exe","delete "+RelayService.Name); return firewallCode==0?RunCommand("sc.exe","start "+RelayService.Name):firewallCode;
   }
   static int SelfTest()
   {
@@ -75,7 +75,7 @@ namespace PriviNex
  public sealed class RelayWindowsService:ServiceBase
  {
   private RelayRuntime runtime;
-  public RelayWindowsService(){ServiceName="PriviNex";}
+  public RelayWindowsService(){ServiceName=RelayService.Name;}
   /// <summary>
   /// Config is read at start; settings changes take effect only after a service restart.
   /// </summary>

@@ -239,7 +239,7 @@ namespace PriviNex
                 while(!string.IsNullOrEmpty(line=reader.ReadLine())){if(line.StartsWith("Host:",StringComparison.OrdinalIgnoreCase))host=line.Substring(5).Trim();}
                     // /status answers even before authorization so the state can be checked while
                     // waiting for approval.
-                    if(path=="/status"){ WriteJson(stream,200,new{ok=true,service="PriviNex",version=Version,storeId=config.StoreId,cacheStatus=state.CacheStatus,version2=state.Version,filename=state.Filename,sha256=state.Sha256,lastSyncTime=state.LastSyncTime,lastError=state.LastError,centerDownloadCount=state.CenterDownloadCount,localServeCount=state.LocalServeCount}); return; }
+                    if(path=="/status"){ WriteJson(stream,200,new{ok=true,service=RelayService.Name,version=Version,storeId=config.StoreId,cacheStatus=state.CacheStatus,version2=state.Version,filename=state.Filename,sha256=state.Sha256,lastSyncTime=state.LastSyncTime,lastError=state.LastError,centerDownloadCount=state.CenterDownloadCount,localServeCount=state.LocalServeCount}); return; }
                     if(!authorizationReady){WriteJson(stream,503,new{ok=false,ready=false,error="等待后台授权，不下发壁纸"});return;}
                     if(path=="/wallpaper/current"){
                         if(state.CacheStatus!="ready"||!File.Exists(CurrentPath)){WriteJson(stream,503,new{ok=false,ready=false,error="Relay 尚未缓存完成"});return;}
