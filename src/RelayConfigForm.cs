@@ -5,7 +5,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using PriviNex;
 
 namespace PriviNex
 {
@@ -19,7 +18,7 @@ namespace PriviNex
         public RelayConfigForm(RelayConfig c)
         {
             config = c; Text = "星河门店壁纸 Relay 配置"; ClientSize = new Size(650, 575); StartPosition = FormStartPosition.CenterParent;
-            Font = new System.Drawing.Font("Microsoft YaHei UI", 9F); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
+            Font = new Font("Microsoft YaHei UI", 9F); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
             Add("中心服务器地址", server, 25); server.Text = c.ServerUrl ?? "https://wallpaper.example";
             connect = new Button { Text = "连接并读取门店", Left = 190, Top = 62, Width = 170, Height = 32 }; connect.Click += async (s, e) => { await Connect(); }; Controls.Add(connect);
             Controls.Add(new Label { Text = "选择门店", Left = 28, Top = 111, Width = 150 });
@@ -68,7 +67,7 @@ namespace PriviNex
             timer.Stop(); credential = ""; requestId = ""; save.Enabled = false; loading = true; connect.Enabled = false; server.Enabled = false; stores.Enabled = false; stores.DataSource = null; authorization.Text = "正在读取门店…";
             try
             {
-                var url = this.Url(); Note("正在读取门店…");
+                var url = Url(); Note("正在读取门店…");
                 var result = await Task.Run(() => new CenterApi(url, "").Get<StoresResponse>("/api/client/stores"));
                 if (IsDisposed || gen != generation) return;
                 // loading is still true here. Binding and presetting the selection therefore do

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PriviNex {
@@ -38,14 +39,14 @@ public sealed class RelayManagerForm : Form {
   /// Only one operation runs at a time. busy blocks re-entry and the 4-second status refresh, and
   /// the finally always re-enables the buttons and refreshes, even after a failure.
   /// </summary>
-  async System.Threading.Tasks.Task Run(Action action,string success){if(busy)return;busy=true;buttons.Enabled=false;message.Text="正在处理，请稍候…";try{await System.Threading.Tasks.Task.Run(action);var warning=RelayService.FirewallWarning;message.Text=success+(warning.Length>0?"；防火墙需检查，客户机连接尚未验证":"");if(warning.Length>0)MessageBox.Show(success+"\r\n\r\n"+warning,"操作完成 · 网络待验证",MessageBoxButtons.OK,MessageBoxIcon.Warning);}catch(Exception x){message.Text=x.Message;MessageBox.Show(x.Message,"操作未完成");}finally{busy=false;buttons.Enabled=true;RefreshStatus();}}
+  async Task Run(Action action,string success){if(busy)return;busy=true;buttons.Enabled=false;message.Text="正在处理，请稍候…";try{await Task.Run(action);var warning=RelayService.FirewallWarning;message.Text=success+(warning.Length>0?"；防火墙需检查，客户机连接尚未验证":"");if(warning.Length>0)MessageBox.Show(success+"\r\n\r\n"+warning,"操作完成 · 网络待验证",MessageBoxButtons.OK,MessageBoxIcon.Warning);}catch(Exception x){message.Text=x.Message;MessageBox.Show(x.Message,"操作未完成");}finally{busy=false;buttons.Enabled=true;RefreshStatus();}}
   /// <summary>
   /// Update flow: the version is compared first, and the download runs only after the user confirms
   /// and a service is installed. The helper is given this executable's path, the download directory
   /// and this process id. busy is cleared before Close so FormClosing lets the form close and the
   /// helper can replace the files.
   /// </summary>
-  async System.Threading.Tasks.Task Check(){if(busy)return;busy=true;buttons.Enabled=false;message.Text="正在检查官方更新…";Func<ReleaseInfo> f=()=>RelayUpdate.Check(out manifest);Func<string> d=()=>RelayUpdate.Prepare(available,manifest);try{available=await System.Threading.Tasks.Task.Run<ReleaseInfo>(f);if(new Version(available.version)<=new Version(RelayRuntime.Version)){message.Text="当前已是最新版本（"+RelayRuntime.Version+"）。";return;}if(MessageBox.Show("发现新版本 "+available.version+"\r\n"+available.notes+"\r\n\r\n更新会短暂重启中继服务，保留配置与缓存。现在更新？","发现更新",MessageBoxButtons.YesNo)!=DialogResult.Yes){message.Text="可更新至 "+available.version+"，本次暂不更新。";return;}RelayService.RequirePath(Application.ExecutablePath);if(RelayService.InstalledPath()==null)throw new Exception("请先配置并安装服务，再使用在线更新。");message.Text="正在下载并校验，现有服务继续运行…";var directory=await System.Threading.Tasks.Task.Run<string>(d);var helper=System.IO.Path.Combine(directory,"RelayUpdateHelper.exe");var p=new System.Diagnostics.ProcessStartInfo(helper,"--apply-update \""+Application.ExecutablePath+"\" \""+directory+"\" "+System.Diagnostics.Process.GetCurrentProcess().Id){UseShellExecute=false,CreateNoWindow=true};System.Diagnostics.Process.Start(p);busy=false;Close();}catch(Exception x){message.Text="更新未执行："+x.Message;MessageBox.Show(message.Text,"检查更新");}finally{busy=false;buttons.Enabled=true;}}
+  async Task Check(){if(busy)return;busy=true;buttons.Enabled=false;message.Text="正在检查官方更新…";try{available=await Task.Run(()=>RelayUpdate.Check(out manifest));if(new Version(available.version)<=new Version(RelayRuntime.Version)){message.Text="当前已是最新版本（"+RelayRuntime.Version+"）。";return;}if(MessageBox.Show("发现新版本 "+available.version+"\r\n"+available.notes+"\r\n\r\n更新会短暂重启中继服务，保留配置与缓存。现在更新？","发现更新",MessageBoxButtons.YesNo)!=DialogResult.Yes){message.Text="可更新至 "+available.version+"，本次暂不更新。";return;}RelayService.RequirePath(Application.ExecutablePath);if(RelayService.InstalledPath()==null)throw new Exception("请先配置并安装服务，再使用在线更新。");message.Text="正在下载并校验，现有服务继续运行…";var directory=await Task.Run(()=>RelayUpdate.Prepare(available,manifest));var helper=System.IO.Path.Combine(directory,"RelayUpdateHelper.exe");var p=new System.Diagnostics.ProcessStartInfo(helper,"--apply-update \""+Application.ExecutablePath+"\" \""+directory+"\" "+System.Diagnostics.Process.GetCurrentProcess().Id){UseShellExecute=false,CreateNoWindow=true};System.Diagnostics.Process.Start(p);busy=false;Close();}catch(Exception x){message.Text="更新未执行："+x.Message;MessageBox.Show(message.Text,"检查更新");}finally{busy=false;buttons.Enabled=true;}}
   /// <summary>
   /// Returns the first IPv4 address of any interface that is up and not loopback. Returns "" when
   /// there is none or when enumeration fails.

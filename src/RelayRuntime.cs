@@ -67,7 +67,7 @@ namespace PriviNex
             // none matches, ip and mac stay empty and are still sent.
             NetworkInterface nic=NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n=>n.OperationalStatus==OperationalStatus.Up&&n.NetworkInterfaceType!=NetworkInterfaceType.Loopback&&n.GetPhysicalAddress().GetAddressBytes().Length>0);
             if(nic!=null){mac=string.Join("-",nic.GetPhysicalAddress().GetAddressBytes().Select(b=>b.ToString("X2")).ToArray());
-                UnicastIPAddressInformation u=nic.GetIPProperties().UnicastAddresses.FirstOrDefault(x=>x.Address.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork);if(u!=null)ip=u.Address.ToString();}
+                UnicastIPAddressInformation u=nic.GetIPProperties().UnicastAddresses.FirstOrDefault(x=>x.Address.AddressFamily==AddressFamily.InterNetwork);if(u!=null)ip=u.Address.ToString();}
             // An empty AdvertiseHost falls back to the detected IPv4 address, which is itself
             // empty when no interface qualified.
             string advertise=string.IsNullOrWhiteSpace(config.AdvertiseHost)?ip:config.AdvertiseHost;
@@ -184,7 +184,7 @@ namespace PriviNex
             if (target.wallpaper == null) return;
             try
             {
-                if (target.wallpaper.id < 1L || !Regex.IsMatch(target.wallpaper.sha256 ?? "", "^[a-fA-F0-9]{64}$"))
+                if (target.wallpaper.id < 1 || !Regex.IsMatch(target.wallpaper.sha256 ?? "", "^[a-fA-F0-9]{64}$"))
                     throw new InvalidDataException("预缓存元数据无效");
                 string final = Path.Combine(CacheDir, target.wallpaper.id + "-" + target.wallpaper.sha256.ToLowerInvariant() + ".jpg");
                 // "downloading" is reported only when the file is missing or its hash differs,

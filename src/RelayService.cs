@@ -60,7 +60,7 @@ namespace PriviNex
             // domain, private and public. The rule of the same name from an earlier install, maybe
             // for another port, is removed first, here and in the netsh fallback.
             try { policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)); rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true));
-                dynamic r = rule; r.Name = "PriviNex LAN"; r.Description = "门店壁纸中继，仅允许本地子网访问"; r.Protocol = 6; r.LocalPorts = port.ToString(); r.RemoteAddresses = "LocalSubnet"; r.Direction = 1; r.Action = 1; r.Profiles = 7; r.Enabled = true; policy.Rules.Remove("PriviNex LAN"); policy.Rules.Add(rule);
+                rule.Name = "PriviNex LAN"; rule.Description = "门店壁纸中继，仅允许本地子网访问"; rule.Protocol = 6; rule.LocalPorts = port.ToString(); rule.RemoteAddresses = "LocalSubnet"; rule.Direction = 1; rule.Action = 1; rule.Profiles = 7; rule.Enabled = true; policy.Rules.Remove("PriviNex LAN"); policy.Rules.Add(rule);
             } finally { if (rule != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(rule); if (policy != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(policy); }
         }
         /// <summary>
