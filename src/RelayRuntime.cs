@@ -1,18 +1,14 @@
 using System;
-using System.Collections.Generic; 
 using System.IO; 
 using System.Linq; 
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets; 
-using System.Security.Cryptography; 
-using System.Security.Principal; 
 using System.Text; 
 using System.Text.RegularExpressions; 
 using System.Threading; 
 using System.Windows.Forms; 
 using System.Web.Script.Serialization;
-using Microsoft.Win32; 
 
 namespace PriviNex
 {

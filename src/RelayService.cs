@@ -1,5 +1,5 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.IO; using System.Net; using System.ServiceProcess; using System.Text;
-using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using Microsoft.Win32; using System.Drawing.Imaging;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Net; using System.ServiceProcess; using System.Text;
+using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using Microsoft.Win32;
 namespace PriviNex
 {
     internal static class RelayService

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
