@@ -23,7 +23,7 @@ namespace PriviNex
             Controls.Add(new Label { Text = "选择门店", Left = 28, Top = 111, Width = 150 });
             stores = new ComboBox { Left = 190, Top = 106, Width = 425, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList }; Controls.Add(stores);
             Add("门店授权（自动获取）", authorization, 151); authorization.Width = 272; authorization.ReadOnly = true; authorization.Text = "请先连接并选择门店";
-            authorize = new Button { Text = "重新获取授权", Left = 470, Top = 149, Width = 145, Height = 31 }; authorize.Click += async (s, e) => { await Begin(); }; Controls.Add(authorize);
+            authorize = new Button { Text = "重新获取授权", Left = 470, Top = 149, Width = 145, Height = 31 }; authorize.Click += async (s, e) => { await RequestEnrollment(); }; Controls.Add(authorize);
             Controls.Add(new Label { Text = "选择门店后提交申请，在后台“待授权设备”确认；本机无需登录，可直接保存。", Left = 190, Top = 187, Width = 430, Height = 35 });
             Add("Relay 局域网 IP", host, 228); host.Text = c.AdvertiseHost ?? "";
             Controls.Add(new Label { Text = "监听端口", Left = 28, Top = 278, Width = 150 });
@@ -94,9 +94,9 @@ namespace PriviNex
             // A saved, still-pending enrollment for this store and server is resumed by polling
             // instead of submitting a new request.
             if (config.StoreId == s.id && config.ServerUrl.TrimEnd('/') == Url() && !string.IsNullOrEmpty(config.EnrollmentId)) { requestId = config.EnrollmentId; pollSecret = config.EnrollmentSecret; requestServer = Url(); requestStore = s.id; authorization.Text = "配置已保存，等待后台确认"; save.Enabled = true; Note("可直接使用；后台允许前不会下发壁纸。"); timer.Start(); return; }
-            await Begin();
+            await RequestEnrollment();
         }
-        async Task Begin()
+        async Task RequestEnrollment()
         {
             var s = stores.SelectedItem as StoreOption; if (s == null) { Note("请先选择门店", true); return; }
             var gen = ++generation;
