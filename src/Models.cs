@@ -1,8 +1,8 @@
 namespace PriviNex
 {
     /// <summary>
-    /// Signed wrapper for a release: payload is kept as text next to its signature, presumably so
-    /// it is checked before being parsed into ReleaseInfo.
+    /// Signed wrapper for a release: the payload is kept as text next to its signature, so it is
+    /// checked before it is parsed into ReleaseInfo.
     /// </summary>
     public sealed class ReleaseEnvelope
     {
