@@ -68,13 +68,13 @@ namespace PriviNex
   T Send<T>(string method,string path,byte[] body){var request=Request(path);request.Method=method;request.Accept="application/json";if(body!=null){request.ContentType="application/json; charset=utf-8";request.ContentLength=body.Length;using(var s=request.GetRequestStream())s.Write(body,0,body.Length);}
    // On an HTTP error the server's JSON error text, when present, replaces the transport message;
    // a body that is not JSON (a proxy's HTML page, plain text) leaves the transport message.
-   try{using(var response=(HttpWebResponse)request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8))return json.Deserialize<T>(reader.ReadToEnd());}catch(WebException ex){string message=ex.Message;if(ex.Response!=null)using(var reader=new StreamReader(ex.Response.GetResponseStream(),Encoding.UTF8)){try{var e=json.Deserialize<GenericResponse>(reader.ReadToEnd());if(e!=null&&!String.IsNullOrEmpty(e.error))message=e.error;}catch{}}throw new InvalidOperationException(message,ex);}
+   try{using(var response=request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8))return json.Deserialize<T>(reader.ReadToEnd());}catch(WebException ex){string message=ex.Message;if(ex.Response!=null)using(var reader=new StreamReader(ex.Response.GetResponseStream(),Encoding.UTF8)){try{var e=json.Deserialize<GenericResponse>(reader.ReadToEnd());if(e!=null&&!String.IsNullOrEmpty(e.error))message=e.error;}catch{}}throw new InvalidOperationException(message,ex);}
   }
   /// <summary>
   /// Downloads allow 120 seconds rather than the default 20; CreateNew makes the download fail if
   /// the destination already exists.
   /// </summary>
-  public void Download(string path,long storeId,string destination){string separator=path.Contains("?")?"&":"?";var request=Request(path+separator+"storeId="+storeId);request.Method="GET";request.Timeout=120000;request.ReadWriteTimeout=120000;using(var response=(HttpWebResponse)request.GetResponse())using(var input=response.GetResponseStream())using(var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None))input.CopyTo(output);}
+  public void Download(string path,long storeId,string destination){string separator=path.Contains("?")?"&":"?";var request=Request(path+separator+"storeId="+storeId);request.Method="GET";request.Timeout=120000;request.ReadWriteTimeout=120000;using(var response=request.GetResponse())using(var input=response.GetResponseStream())using(var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None))input.CopyTo(output);}
   /// <summary>
   /// The base gets a trailing slash and the path loses its leading one so Uri joins them beneath
   /// the server path instead of replacing it.
